@@ -1,0 +1,8 @@
+namespace AssemblyUpdater.Core
+{
+    public enum UpdaterMode
+    {
+        Verify,
+        Apply
+    }
+}
