@@ -16,7 +16,7 @@ namespace AssemblyUpdater.Application
         public bool CheckUpdateRequired { get; set; }
 
         [Option('u', "update",
-            DefaultValue = false,
+            Default = false,
             HelpText = "Applies the updates to the assembly.")]
         public bool Update { get; set; }
 
@@ -26,17 +26,7 @@ namespace AssemblyUpdater.Application
         [Option('s', "searchPath", HelpText = "List of comma separated paths where to look when resolving types/assemblies (prefix a path with '+' to signal that resolution should recurse into this path).")]
         public string SearchPath { get; set; }
 
-        [Option('t', "timestamp", DefaultValue = 0, HelpText = "DateTime.ticks just before invoking the updater (used for performance measurement).")]
+        [Option('t', "timestamp", Default = 0, HelpText = "DateTime.ticks just before invoking the updater (used for performance measurement).")]
         public long TimeStamp { get; set; }
-
-        [ParserState]
-        public IParserState LastParserState { get; set; }
-
-        [HelpOption]
-        public string GetUsage()
-        {
-            return HelpText.AutoBuild(this,
-                                      current => HelpText.DefaultParsingErrorsHandler(this, current));
-        }
     }
 }

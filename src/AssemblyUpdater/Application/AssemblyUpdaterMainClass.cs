@@ -163,10 +163,10 @@ namespace AssemblyUpdater.Application
         private static CommandLineSpec ParseCommandLine(string[] args)
         {
             var parser = new CommandLine.Parser((p) => p.HelpWriter = Console.Out);
-            var config = new CommandLineSpec();
-            if (parser.ParseArguments(args, config))
+            var parsed = parser.ParseArguments<CommandLineSpec>(args) as CommandLine.Parsed<CommandLineSpec>;
+            if (parsed != null)
             {
-                return config;
+                return parsed.Value;
             }
             return null;
         }

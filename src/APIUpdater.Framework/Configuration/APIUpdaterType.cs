@@ -1,0 +1,7 @@
+namespace APIUpdater.Framework.Configuration
+{
+    public enum APIUpdaterType
+    {
+        AssemblyUpdater
+    }
+}

@@ -1,0 +1,7 @@
+namespace APIUpdater.Framework.Configuration
+{
+    public interface IUpdateWithTarget
+    {
+        MemberReferenceSpec Target { get; }
+    }
+}

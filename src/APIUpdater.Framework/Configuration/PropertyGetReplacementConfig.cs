@@ -1,0 +1,6 @@
+namespace APIUpdater.Framework.Configuration
+{
+    public class PropertyGetReplacementConfig : UpdateStepConfig
+    {
+    }
+}

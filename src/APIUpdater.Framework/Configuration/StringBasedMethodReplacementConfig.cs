@@ -1,0 +1,7 @@
+namespace APIUpdater.Framework.Configuration
+{
+    public class StringBasedMethodReplacementConfig : UpdateStepConfig
+    {
+        public string TargetNamespace { get; set; }
+    }
+}

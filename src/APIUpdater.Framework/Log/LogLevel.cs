@@ -1,0 +1,11 @@
+namespace APIUpdater.Framework.Log
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Notice,
+        Warning,
+        Error
+    }
+}
