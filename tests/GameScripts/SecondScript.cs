@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class SecondScript : MonoBehaviour
+{
+    public void Start()
+    {
+        var clip = new AnimationClip();
+    }
+}
