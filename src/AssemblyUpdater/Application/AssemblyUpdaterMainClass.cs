@@ -59,7 +59,7 @@ namespace AssemblyUpdater.Application
             if (context.Cancel)
                 return (int)ExitCode.AssemblyExcludedFromProcessing;
 
-            using (var fileStream = File.Open(config.Assembly, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+            using (var fileStream = File.Open(config.Output ?? config.Assembly, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             {
                 AddAPICompatibilityVersionAttribute(context, config.APIVersion);
                 context.Assembly.Write(fileStream);
