@@ -28,6 +28,7 @@ namespace AssemblyUpdater.Tests
             var generic = "System.Collections.Generic.List`1<UnityEngine.Ping>[]".ParseType();
             Assert.Equal("System.Collections.Generic.List`1", generic.FullyQualifiedName);
             Assert.True(generic.IsArray);
+            Assert.Equal("<PrivateImplementationDetails>", "<PrivateImplementationDetails>".ParseType().TypeName);
 
             var type = "UnityEngine.Experimental.Networking.UnityWebRequest".Parse();
             Assert.Equal("UnityEngine.Experimental.Networking", type.Namespace);

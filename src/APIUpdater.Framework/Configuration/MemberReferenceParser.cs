@@ -49,8 +49,9 @@ namespace APIUpdater.Framework.Configuration
             if (isArray)
                 text = text.Substring(0, text.Length - 2);
 
-            if (text.EndsWith(">"))
-                text = text.Substring(0, MatchingOpeningBracket(text));
+            var genericArguments = text.EndsWith(">") ? MatchingOpeningBracket(text) : 0;
+            if (genericArguments > 0 && text[genericArguments - 1] != '.' && text[genericArguments - 1] != '/')
+                text = text.Substring(0, genericArguments);
 
             var dot = text.LastIndexOf('.');
             while (dot >= 0 && Depth(text, dot) > 0)
