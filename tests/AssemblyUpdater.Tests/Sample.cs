@@ -48,7 +48,8 @@ namespace AssemblyUpdater.Tests
         {
             var assembly = AssemblyDefinition.ReadAssembly(path);
             var body = assembly.MainModule.GetType(type).Methods.Single(m => m.Name == method).Body;
-            return string.Join("\n", body.Instructions.Select(i => i.ToString().Substring(i.ToString().IndexOf(' ') + 1)));
+            var instructions = body.Instructions.Select(i => i.ToString().Substring(i.ToString().IndexOf(' ') + 1));
+            return string.Join("\n", body.Variables.Select(v => v.VariableType.FullName).Concat(instructions));
         }
     }
 }
