@@ -72,6 +72,16 @@ namespace AssemblyUpdater.Tests
         }
 
         [Fact]
+        public void FailingUpdateLeavesTheAssembly()
+        {
+            var path = Sample.Copy();
+            var before = File.ReadAllBytes(path);
+            string output;
+            Assert.Equal(ExitCode.UnexpectedException, Sample.Run(out output, "-a", path, "-s", "+" + Path.Combine(Sample.BinFolder, ".."), "-v", "5.5.0f1"));
+            Assert.Equal(before, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public void UnresolvableTargetCancelsTheUpdate()
         {
             var path = Sample.Copy();

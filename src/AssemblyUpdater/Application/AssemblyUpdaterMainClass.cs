@@ -59,9 +59,9 @@ namespace AssemblyUpdater.Application
             if (context.Cancel)
                 return (int)ExitCode.AssemblyExcludedFromProcessing;
 
+            AddAPICompatibilityVersionAttribute(context, config.APIVersion);
             using (var fileStream = File.Open(config.Output ?? config.Assembly, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             {
-                AddAPICompatibilityVersionAttribute(context, config.APIVersion);
                 context.Assembly.Write(fileStream);
             }
             return (int) ExitCode.Green;
