@@ -36,6 +36,7 @@ namespace AssemblyUpdater.Tests
         [InlineData("callvirt System.Int32 UnityEngine.AudioSource::get_priority()\nconv.r4", "System.Single UnityEngine.AudioSource::get_priority")]
         [InlineData("callvirt System.Void UnityEngine.Light::SetShadowResolution(System.Int32)", "SetShadowResolution(System.Int32,System.Boolean)")]
         [InlineData("ret", "set_minVolume")]
+        [InlineData("UnityEngine.Networking.UnityWebRequest[]&", "UnityWebRequest&")]
         public void OldApiIsRewritten(string updated, string old)
         {
             Assert.Contains(updated, body);

@@ -3,7 +3,7 @@ using UnityEngine.Experimental.Networking;
 
 public class OldScript : MonoBehaviour
 {
-    public void UseOldApis(AudioSource audio, Light light, Ping ping, AnimationClip clip, string componentName)
+    public void UseOldApis(AudioSource audio, Light light, Ping ping, AnimationClip clip, string componentName, ref UnityWebRequest[] requests)
     {
         var body = rigidbody;
         gameObject.AddComponent("Rigidbody");
@@ -14,6 +14,7 @@ public class OldScript : MonoBehaviour
         gameObject.SampleAnimation(clip, 0.5f);
         var done = ping.isDone;
         var request = new UnityWebRequest();
+        ref var all = ref requests;
         audio.minVolume = 0.2f;
         float priority = audio.priority;
         light.SetShadowResolution(2, true);

@@ -204,6 +204,8 @@ namespace AssemblyUpdater.Steps
 
         private TypeReference FixArrayTypeIfNeeded(TypeReference updatedType, TypeReference originalType)
         {
+            if (originalType.IsByReference && ((ByReferenceType) originalType).ElementType.IsArray)
+                return FixArrayTypeIfNeeded(updatedType.GetElementType(), ((ByReferenceType) originalType).ElementType).MakeByReferenceType();
             return originalType.IsArray ? updatedType.MakeArrayType() : updatedType;
         }
     }
