@@ -115,7 +115,15 @@ namespace AssemblyUpdater.Steps
 
 				if (methodReference.HasThis && resolved.IsStatic && !resolved.IsExtensionMethod())
 				{
+					var args = inst.OpCode == OpCodes.Ldftn ? new VariableDefinition[0] : methodReference.Parameters.Reverse().Select(p => new VariableDefinition(p.ParameterType)).ToArray();
+					foreach (var arg in args)
+					{
+						ilProcessor.Body.Variables.Add(arg);
+						ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Stloc, arg));
+					}
 					ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
+					foreach (var arg in args.Reverse())
+						ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Ldloc, arg));
 					inst = ReplaceInstanceMemberWithStatic(inst, ilProcessor, replacement);
 				}
 				else

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using APIUpdater.Framework.Configuration;
+using AssemblyUpdater.Core;
+using Xunit;
+
+namespace AssemblyUpdater.Tests
+{
+    class Configuration : IConfigurationProvider
+    {
+        public APIUpdaterType Target { get; set; }
+        public IEnumerable<MemberReferenceReplacementConfig> MemberReferencesToReplace { get; set; } = new MemberReferenceReplacementConfig[0];
+        public IEnumerable<MemberReferenceReplacementConfig> MethodRetargets { get; set; } = new MemberReferenceReplacementConfig[0];
+        public IEnumerable<PropertyGetReplacementConfig> PropertiesToReplace { get; set; } = new PropertyGetReplacementConfig[0];
+        public IEnumerable<UpdateStepConfig> PropertiesToFixCasing { get; set; } = new UpdateStepConfig[0];
+        public IEnumerable<StringBasedMethodReplacementConfig> StringBasedMethodsToReplace { get; set; } = new StringBasedMethodReplacementConfig[0];
+        public IEnumerable<TypeReferenceUpdateConfig> TypesToReplace { get; set; } = new TypeReferenceUpdateConfig[0];
+        public IEnumerable<UpdateStepConfig> MemberReferencesToRemove { get; set; } = new UpdateStepConfig[0];
+        public IEnumerable<MemberTypeChangeConfig> ImplicitlyConvertibleMemberTypesToChange { get; set; } = new MemberTypeChangeConfig[0];
+        public IEnumerable<MethodSignatureChangeConfig> MethodSignatureChanges { get; set; } = new MethodSignatureChangeConfig[0];
+
+        public string Update(string type, string method)
+        {
+            var path = Sample.Copy();
+            var context = AssemblyUpdaterContext.From(path, this, new[] { Sample.BinFolder });
+            new AssemblyUpdaterPipeline().Run(context);
+            context.Assembly.Write(path);
+            return Sample.MethodBody(path, type, method);
+        }
+    }
+
+    public class ConfiguredUpdateTests
+    {
+        [Fact]
+        public void InstanceMethodReplacedByStaticDropsTheInstanceBelowItsArguments()
+        {
+            var replacement = new MemberReferenceReplacementConfig { Source = "Counter::Add(System.Int32,System.Int32)".Parse(), Target = "Counter::Count(*,*)".Parse() };
+            var body = new Configuration { MemberReferencesToReplace = new[] { replacement } }.Update("Counter", "Use");
+
+            Assert.Contains("ldarg.0\nldc.i4.1\nldc.i4.2\nstloc V_0\nstloc V_1\npop\nldloc V_1\nldloc V_0\ncall System.Void Counter::Count(System.Int32,System.Int32)", body);
+        }
+    }
+}
