@@ -38,5 +38,19 @@ namespace AssemblyUpdater.Tests
 
             Assert.Contains("ldarg.0\nldc.i4.1\nldc.i4.2\nstloc V_0\nstloc V_1\npop\nldloc V_1\nldloc V_0\ncall System.Void Counter::Count(System.Int32,System.Int32)", body);
         }
+
+        [Fact]
+        public void RetargetMovesTheFirstArgumentToTheTargetWithAnyNumberOfArguments()
+        {
+            var retargets = new[]
+            {
+                new MemberReferenceReplacementConfig { Source = "Counter::Give(Counter)".Parse(), Target = "Counter::Take(Counter)".Parse() },
+                new MemberReferenceReplacementConfig { Source = "Counter::Give(Counter,System.Int32,System.Int32)".Parse(), Target = "Counter::Take(Counter,*,*)".Parse() }
+            };
+            var body = new Configuration { MethodRetargets = retargets }.Update("Counter", "Use");
+
+            Assert.Contains("ldarg.1\nstloc V_0\nstloc V_1\nldloc V_0\nldloc V_1\ncall System.Void Counter::Take(Counter)", body);
+            Assert.Contains("ldc.i4.4\nstloc V_2\nstloc V_3\nstloc V_4\nstloc V_5\nldloc V_4\nldloc V_5\nldloc V_3\nldloc V_2\ncall System.Void Counter::Take(Counter,System.Int32,System.Int32)", body);
+        }
     }
 }

@@ -35,9 +35,10 @@ namespace AssemblyUpdater.Steps
 				var popedArgs = PopArgumentsFromStack(methodReference, inst, il);
 				var methodInstanceVariable = PopCallTargetReferenceFromStack(methodReference, inst, il);
 
-				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, popedArgs[1]));
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, popedArgs[popedArgs.Count - 1]));
 				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, methodInstanceVariable));
-				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, popedArgs[0]));
+				foreach (var popedArg in popedArgs.Take(popedArgs.Count - 1).Reverse())
+					il.InsertBefore(inst, il.Create(OpCodes.Ldloc, popedArg));
 
 				inst.Operand = updateContext.Assembly.MainModule.Import(replacement);
 			});
