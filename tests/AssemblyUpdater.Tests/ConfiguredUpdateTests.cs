@@ -52,5 +52,15 @@ namespace AssemblyUpdater.Tests
             Assert.Contains("ldarg.1\nstloc V_0\nstloc V_1\nldloc V_0\nldloc V_1\ncall System.Void Counter::Take(Counter)", body);
             Assert.Contains("ldc.i4.4\nstloc V_2\nstloc V_3\nstloc V_4\nstloc V_5\nldloc V_4\nldloc V_5\nldloc V_3\nldloc V_2\ncall System.Void Counter::Take(Counter,System.Int32,System.Int32)", body);
         }
+
+        [Fact]
+        public void RemovedStaticCallKeepsNoInstance()
+        {
+            var removal = new UpdateStepConfig { Source = "UnityEngine.Application::LoadLevel(System.Int32)".Parse() };
+            var body = new Configuration { MemberReferencesToRemove = new[] { removal } }.Update("OldScript", "UseOldApis");
+
+            Assert.Contains("ldc.i4.1\nstloc V_5\nnop\nnop\nldarg.0", body);
+            Assert.DoesNotContain("UnityEngine.Application", body);
+        }
     }
 }

@@ -30,6 +30,11 @@ namespace AssemblyUpdater.Steps
                                 var instructionAfter = Instruction.Create(OpCodes.Stloc, variableDefinition);
                                 ilProcessor.InsertBefore(inst, instructionAfter);
                             }
+                            if (!methodReference.HasThis)
+                            {
+                                ilProcessor.Replace(inst, Instruction.Create(OpCodes.Nop));
+                                return;
+                            }
                             var varDef = new VariableDefinition(VarNameFor(methodReference.Name, inst.SequencePoint), methodReference.DeclaringType);
                             methodBody.Variables.Add(varDef);
                             var clearVar = Instruction.Create(OpCodes.Stloc, varDef);
