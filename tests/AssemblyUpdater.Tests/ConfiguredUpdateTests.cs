@@ -62,5 +62,14 @@ namespace AssemblyUpdater.Tests
             Assert.Contains("ldc.i4.1\nstloc V_5\nnop\nnop\nldarg.0", body);
             Assert.DoesNotContain("UnityEngine.Application", body);
         }
+
+        [Fact]
+        public void CasingIsFixedWithTwoPropertiesOfOneTypeConfigured()
+        {
+            var properties = new[] { new UpdateStepConfig { Source = "UnityEngine.Ping::isDone".Parse() }, new UpdateStepConfig { Source = "UnityEngine.Ping::time".Parse() } };
+            var body = new Configuration { PropertiesToFixCasing = properties }.Update("OldScript", "UseOldApis");
+
+            Assert.Contains("callvirt System.Boolean UnityEngine.Ping::get_IsDone()", body);
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace AssemblyUpdater.Steps
 	    {
             var inst = context.Data as Mono.Cecil.Cil.Instruction;
 	        if (inst == null) return;
-            var other = this.MatchingConfigurationFor(methodReference.DeclaringType);
+            var other = this.MatchingConfigurationFor(methodReference.DeclaringType, methodReference.ExtractPropertyName());
             if (other == null) return;
             var name = methodReference.ExtractPropertyName();
             if (name == null)
@@ -31,7 +31,7 @@ namespace AssemblyUpdater.Steps
         protected override void Visit(PropertyDefinition propertyDefinition, Context context)
         {
             base.Visit(propertyDefinition, context);
-            var propertyRef = MatchingConfigurationFor(propertyDefinition.DeclaringType);
+            var propertyRef = MatchingConfigurationFor(propertyDefinition.DeclaringType, propertyDefinition.Name);
             if (propertyRef == null || propertyDefinition.Name != propertyRef.MemberName)
                 return;
             if (IsVirtual(propertyDefinition.GetMethod) || IsVirtual(propertyDefinition.SetMethod))
@@ -41,10 +41,10 @@ namespace AssemblyUpdater.Steps
             this.ApplyUpdateIfNotInVerifyMode(() => propertyDefinition.Name = ToCamelCase(propertyRef.MemberName));
         }
 
-        private MemberReferenceSpec MatchingConfigurationFor(TypeReference declaringType)
+        private MemberReferenceSpec MatchingConfigurationFor(TypeReference declaringType, string name)
         {
             var other = declaringType.AsReferenceSpec();
-            var propertyRef = this.updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other)).Select(c => c.Source).SingleOrDefault();
+            var propertyRef = this.updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other) && (c.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.PropertyName) || c.Source.MemberName == name)).Select(c => c.Source).SingleOrDefault();
             return propertyRef;
         }
 
