@@ -13,9 +13,9 @@ namespace AssemblyUpdater.Steps
 	    {
             var inst = context.Data as Mono.Cecil.Cil.Instruction;
 	        if (inst == null) return;
-            var other = this.MatchingConfigurationFor(methodReference.DeclaringType, methodReference.ExtractPropertyName());
-            if (other == null) return;
             var name = methodReference.ExtractPropertyName();
+            var other = this.MatchingConfigurationFor(methodReference.DeclaringType, name);
+            if (other == null) return;
             if (name == null)
                 return;
             if (!other.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.PropertyName) &&
