@@ -20,14 +20,14 @@ namespace AssemblyUpdater.Application
                 var config = ParseCommandLine(args);
                 if (config == null)
                 {
-                    return (int) ExitCode.CommandLineArgumentError;
+                    return ExitCode.CommandLineArgumentError;
                 }
 
                 var logger = ConsoleListener();
                 LogStartupTime(logger, config.TimeStamp);
 
                 if (AssemblyIsUpToDate(config.Assembly, config.APIVersion, logger))
-                    return (int)ExitCode.AssemblyUpToDate;
+                    return ExitCode.AssemblyUpToDate;
 
 
                 if (config.CheckUpdateRequired)
@@ -40,7 +40,7 @@ namespace AssemblyUpdater.Application
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex);
-                return (int) ExitCode.UnexpectedException;
+                return ExitCode.UnexpectedException;
             }
         }
 
@@ -57,14 +57,14 @@ namespace AssemblyUpdater.Application
             var updater = new AssemblyUpdaterPipeline();
             updater.Run(context);
             if (context.Cancel)
-                return (int)ExitCode.AssemblyExcludedFromProcessing;
+                return ExitCode.AssemblyExcludedFromProcessing;
 
             AddAPICompatibilityVersionAttribute(context, config.APIVersion);
             using (var fileStream = File.Open(config.Output ?? config.Assembly, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             {
                 context.Assembly.Write(fileStream);
             }
-            return (int) ExitCode.Green;
+            return ExitCode.Green;
         }
 
         private static ConsoleUpdateListener ConsoleListener()
@@ -85,18 +85,18 @@ namespace AssemblyUpdater.Application
                                                       UpdaterMode.Verify,
                                                       ConsoleListener());
             if (context.Assembly.Name.IsWindowsRuntime)
-                return (int) ExitCode.Green;
+                return ExitCode.Green;
 
             if (!ReferencesUnityEngineOrEditor(context.Assembly))
             {
                 context.Listener.Log(LogLevel.Info, "Assembly {0} does not reference UnityEngine/UnityEditor", config.Assembly);
-                return (int) ExitCode.Green;
+                return ExitCode.Green;
             }
 
             var updater = new AssemblyUpdaterPipeline();
             updater.Run(context);
 
-            return context.RequireUpdate ? (int) ExitCode.YellowUpdateRequired : (int) ExitCode.Green;
+            return context.RequireUpdate ? ExitCode.YellowUpdateRequired : ExitCode.Green;
         }
 
         private static bool ReferencesUnityEngineOrEditor(AssemblyDefinition assembly)
