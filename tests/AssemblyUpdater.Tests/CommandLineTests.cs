@@ -27,11 +27,11 @@ namespace AssemblyUpdater.Tests
         {
             var args = new[] { "-c", "-a", Path.Combine(Sample.BinFolder, "Mono.Cecil.dll"), "-s", Sample.BinFolder, "-v", "5.5.0f1" };
             string quiet, verbose;
-            Assert.Equal(ExitCode.Green, Sample.Run(out quiet, args));
+            Assert.Equal(ExitCode.Success, Sample.Run(out quiet, args));
             Environment.SetEnvironmentVariable("UNITY_ASSEMBLYUPDATE_LOGTHRESHOLD", "Info");
             try
             {
-                Assert.Equal(ExitCode.Green, Sample.Run(out verbose, args));
+                Assert.Equal(ExitCode.Success, Sample.Run(out verbose, args));
             }
             finally
             {
@@ -46,7 +46,7 @@ namespace AssemblyUpdater.Tests
         {
             var path = Sample.Copy();
             var before = File.ReadAllBytes(path);
-            Assert.Equal(ExitCode.YellowUpdateRequired, Sample.Update(path, "-c"));
+            Assert.Equal(ExitCode.UpdateRequired, Sample.Update(path, "-c"));
             Assert.Equal(before, File.ReadAllBytes(path));
         }
 
@@ -54,7 +54,7 @@ namespace AssemblyUpdater.Tests
         public void UpdatedAssemblyIsUpToDate()
         {
             var path = Sample.Copy();
-            Assert.Equal(ExitCode.Green, Sample.Update(path));
+            Assert.Equal(ExitCode.Success, Sample.Update(path));
             Assert.Equal(ExitCode.AssemblyUpToDate, Sample.Update(path));
             Assert.Equal(ExitCode.AssemblyUpToDate, Sample.Update(path, "-c"));
         }
@@ -65,7 +65,7 @@ namespace AssemblyUpdater.Tests
             var path = Sample.Copy();
             var before = File.ReadAllBytes(path);
             var output = Path.Combine(Path.GetDirectoryName(path), "Updated.dll");
-            Assert.Equal(ExitCode.Green, Sample.Update(path, "-o", output));
+            Assert.Equal(ExitCode.Success, Sample.Update(path, "-o", output));
             Assert.Equal(before, File.ReadAllBytes(path));
             Assert.Equal(ExitCode.AssemblyUpToDate, Sample.Update(output));
             Assert.Contains("callvirt System.Single UnityEngine.AudioSource::get_panStereo()", Sample.MethodBody(output, "OldScript", "UseOldApis"));

@@ -64,7 +64,7 @@ namespace AssemblyUpdater.Application
             {
                 context.Assembly.Write(fileStream);
             }
-            return ExitCode.Green;
+            return ExitCode.Success;
         }
 
         private static ConsoleUpdateListener ConsoleListener()
@@ -85,18 +85,18 @@ namespace AssemblyUpdater.Application
                                                       UpdaterMode.Verify,
                                                       ConsoleListener());
             if (context.Assembly.Name.IsWindowsRuntime)
-                return ExitCode.Green;
+                return ExitCode.Success;
 
             if (!ReferencesUnityEngineOrEditor(context.Assembly))
             {
                 context.Listener.Log(LogLevel.Info, "Assembly {0} does not reference UnityEngine/UnityEditor", config.Assembly);
-                return ExitCode.Green;
+                return ExitCode.Success;
             }
 
             var updater = new AssemblyUpdaterPipeline();
             updater.Run(context);
 
-            return context.RequireUpdate ? ExitCode.YellowUpdateRequired : ExitCode.Green;
+            return context.RequireUpdate ? ExitCode.UpdateRequired : ExitCode.Success;
         }
 
         private static bool ReferencesUnityEngineOrEditor(AssemblyDefinition assembly)
