@@ -72,9 +72,7 @@ namespace AssemblyUpdater.Application
             var threshold = Environment.GetEnvironmentVariable("UNITY_ASSEMBLYUPDATE_LOGTHRESHOLD");
             if (string.IsNullOrWhiteSpace(threshold))
                 threshold = LogLevel.Error.ToString();
-            var logger = new ConsoleUpdateListener((LogLevel)Enum.Parse(typeof(LogLevel), threshold), "AssemblyUpdater");
-   
-            return logger;
+            return new ConsoleUpdateListener((LogLevel)Enum.Parse(typeof(LogLevel), threshold), "AssemblyUpdater");
         }
 
         private static int CheckForObsoleteAPIUsage(CommandLineSpec config)
@@ -152,12 +150,11 @@ namespace AssemblyUpdater.Application
             if (!assembly.HasCustomAttributes)
                 return null;
 
-            var attr = assembly.CustomAttributes.SingleOrDefault(ca => 
+            return assembly.CustomAttributes.SingleOrDefault(ca => 
                 ca.AttributeType.FullName == "UnityEngine.UnityAPICompatibilityVersionAttribute" &&
                 ca.HasConstructorArguments &&
                 ca.ConstructorArguments[0].Type == assembly.MainModule.TypeSystem.String &&
                 (string) ca.ConstructorArguments[0].Value == apiVersion);
-            return attr;
         }
 
         private static CommandLineSpec ParseCommandLine(string[] args)
