@@ -15,7 +15,7 @@ namespace AssemblyUpdater.Application
     {
         public static int Main(string[] args)
         {
-            try                                                                                                                                                                        
+            try
             {
                 var config = ParseCommandLine(args);
                 if (config == null)
