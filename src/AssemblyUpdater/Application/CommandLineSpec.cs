@@ -1,6 +1,5 @@
 using System;
 using CommandLine;
-using CommandLine.Text;
 
 namespace AssemblyUpdater.Application
 {
