@@ -40,18 +40,18 @@ namespace AssemblyUpdater.Core
             UpdaterMode mode = UpdaterMode.Apply, 
             IAPIUpdaterListener listener = null)
         {
-            var update = listener ?? new NullUpdaterListener();
+            var logger = listener ?? new NullUpdaterListener();
             var access = mode == UpdaterMode.Apply ? FileAccess.ReadWrite : FileAccess.Read;
-            var ctx = new AssemblyUpdaterContext(ReadAssembly(assemblyPath, update, access, assemblySearchPaths), mode, update);
+            var ctx = new AssemblyUpdaterContext(ReadAssembly(assemblyPath, logger, access, assemblySearchPaths), mode, logger);
             ctx.AssemblyPath = assemblyPath;
             ctx.Configuration = configuration;
             ctx.SearchPaths = assemblySearchPaths;
             return ctx;
         }
 
-        private static AssemblyDefinition ReadAssembly(string assemblyPath, IAPIUpdaterListener listener, FileAccess mode, params string[] searchPaths)
+        private static AssemblyDefinition ReadAssembly(string assemblyPath, IAPIUpdaterListener listener, FileAccess access, params string[] searchPaths)
         {
-            using (var fileStream = File.Open(assemblyPath, FileMode.Open, mode))
+            using (var fileStream = File.Open(assemblyPath, FileMode.Open, access))
             {
                 var resolver = new DefaultAssemblyResolver();
                 resolver.AddSearchDirectory(Path.GetDirectoryName(assemblyPath));
@@ -85,8 +85,8 @@ namespace AssemblyUpdater.Core
             var targetFrameworkAttribute = assemblyDefinition.CustomAttributes.SingleOrDefault(ca => ca.AttributeType.FullName.Contains("TargetFramework"));
             if (targetFrameworkAttribute == null)
                 return;
-            var framworkName = targetFrameworkAttribute.ConstructorArguments.SingleOrDefault(arg => arg.Type.FullName == typeof(string).FullName && ((string) arg.Value).Contains(".NETCore")).Value as string;
-            if (string.IsNullOrWhiteSpace(framworkName))
+            var frameworkName = targetFrameworkAttribute.ConstructorArguments.SingleOrDefault(arg => arg.Type.FullName == typeof(string).FullName && ((string) arg.Value).Contains(".NETCore")).Value as string;
+            if (string.IsNullOrWhiteSpace(frameworkName))
                 return;
 
             var programFilesX86 =  Environment.GetEnvironmentVariable("ProgramFiles(x86)");
@@ -99,7 +99,7 @@ namespace AssemblyUpdater.Core
                 return;
             }
 
-            var refDir = Path.Combine(programFilesX86, @"Reference Assemblies\Microsoft\Framework\" + framworkName.Replace(",Version=","\\"));
+            var refDir = Path.Combine(programFilesX86, @"Reference Assemblies\Microsoft\Framework\" + frameworkName.Replace(",Version=","\\"));
 
             if(Directory.Exists(refDir))
             {
@@ -124,7 +124,7 @@ namespace AssemblyUpdater.Core
                     continue;
                 }
 
-                var origPath = path.Substring(1);
+                var origPath = path.Substring(RecursiveSearchMarker.Length);
                 results.Add(origPath);
                 CollectDirectoriesRecursively(results, origPath);
             }
