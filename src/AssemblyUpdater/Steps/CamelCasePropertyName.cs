@@ -19,7 +19,7 @@ namespace AssemblyUpdater.Steps
             if (name == null)
                 return;
             if (!other.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.PropertyName) &&
-                name != other.MemberName && name != other.MemberName)
+                name != other.MemberName)
                 return;
             this.ApplyUpdateIfNotInVerifyMode(() =>
                 {
@@ -44,8 +44,7 @@ namespace AssemblyUpdater.Steps
         private MemberReferenceSpec MatchingConfigurationFor(TypeReference declaringType, string name)
         {
             var other = declaringType.AsReferenceSpec();
-            var propertyRef = this.updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other) && (c.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.PropertyName) || c.Source.MemberName == name)).Select(c => c.Source).SingleOrDefault();
-            return propertyRef;
+            return this.updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other) && (c.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.PropertyName) || c.Source.MemberName == name)).Select(c => c.Source).SingleOrDefault();
         }
 
         private static bool IsVirtual(MethodDefinition methodDefinition)
