@@ -23,12 +23,12 @@ namespace AssemblyUpdater.Steps
                     var ilProcessor = methodBody.GetILProcessor();
                     this.PostProcessors.Add(() =>
                         {
-                            foreach (var instruction in methodReference.Parameters.Reverse())
+                            foreach (var parameter in methodReference.Parameters.Reverse())
                             {
-                                var variableDefinition = new VariableDefinition(VarNameFor(methodReference.Name, inst.SequencePoint), instruction.ParameterType);
+                                var variableDefinition = new VariableDefinition(VarNameFor(methodReference.Name, inst.SequencePoint), parameter.ParameterType);
                                 methodBody.Variables.Add(variableDefinition);
-                                var instructionAfter = Instruction.Create(OpCodes.Stloc, variableDefinition);
-                                ilProcessor.InsertBefore(inst, instructionAfter);
+                                var storeArgument = Instruction.Create(OpCodes.Stloc, variableDefinition);
+                                ilProcessor.InsertBefore(inst, storeArgument);
                             }
                             if (!methodReference.HasThis)
                             {

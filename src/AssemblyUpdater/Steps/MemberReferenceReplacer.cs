@@ -139,8 +139,8 @@ namespace AssemblyUpdater.Steps
 
 		private void RebalanceStackIfNeeded(MethodReference methodReference, MethodReference resolvedReplacement, ILProcessor il, Instruction insertPoint)
 		{
-			var vd = updateContext.Assembly.MainModule.TypeSystem.Void;
-			if (methodReference.ReturnType.FullName == vd.FullName && resolvedReplacement.ReturnType.FullName != vd.FullName)
+			var voidType = updateContext.Assembly.MainModule.TypeSystem.Void;
+			if (methodReference.ReturnType.FullName == voidType.FullName && resolvedReplacement.ReturnType.FullName != voidType.FullName)
 			{
 				il.InsertAfter(insertPoint, Instruction.Create(OpCodes.Pop));
 			}
@@ -265,18 +265,16 @@ namespace AssemblyUpdater.Steps
 			var type = update.Target.ElementType;
 			var oldType = originalMethod.ReturnType.GetElementType() ?? originalMethod.ReturnType;
 
-			TypeReference r = oldType.IsGenericParameter ?
+			method.ReturnType = oldType.IsGenericParameter ?
 							GenericReturnTypeFor(method, update.Target) :
 							type.IsWildcard() ? originalMethod.ReturnType : TypeReferenceFor(type, resolvedTargetType);
-
-			method.ReturnType = r;
 		}
 
-		private static TypeReference GenericReturnTypeFor(MethodReference tbr, MemberReferenceSpec target)
+		private static TypeReference GenericReturnTypeFor(MethodReference method, MemberReferenceSpec target)
 		{
-			if (target.ElementType.IsWildcard()) return (GenericParameter) tbr.ReturnType;
-			var generic = tbr.GenericParameters[target.GenericArguments.IndexOf(target.ElementType.TypeName)];
-			if(tbr.ReturnType.IsArray) return generic.MakeArrayType();
+			if (target.ElementType.IsWildcard()) return (GenericParameter) method.ReturnType;
+			var generic = method.GenericParameters[target.GenericArguments.IndexOf(target.ElementType.TypeName)];
+			if(method.ReturnType.IsArray) return generic.MakeArrayType();
 			return generic;
 		}
 
@@ -293,7 +291,7 @@ namespace AssemblyUpdater.Steps
 		private void AddParametersToReference(MethodReference reference, MethodReference originalMethod, IUpdateWithTarget replacement, TypeDefinition resolvedTargetType)
 		{
 			var paramTypes = replacement.Target.ParameterTypes.ToArray();
-			var prams = originalMethod.Parameters.GetEnumerator();
+			var parameters = originalMethod.Parameters.GetEnumerator();
 
 			for (int i = 0; i < paramTypes.Length; i++)
 			{
@@ -304,8 +302,8 @@ namespace AssemblyUpdater.Steps
 				}
 				else
 				{
-					prams.MoveNext();
-					ptype = prams.Current.ParameterType;
+					parameters.MoveNext();
+					ptype = parameters.Current.ParameterType;
 
 					if (ptype.IsGenericParameter)
 					{

@@ -32,13 +32,13 @@ namespace AssemblyUpdater.Steps
 
 				var il = body.GetILProcessor();
 
-				var popedArgs = PopArgumentsFromStack(methodReference, inst, il);
+				var poppedArgs = PopArgumentsFromStack(methodReference, inst, il);
 				var methodInstanceVariable = PopCallTargetReferenceFromStack(methodReference, inst, il);
 
-				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, popedArgs[popedArgs.Count - 1]));
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, poppedArgs[poppedArgs.Count - 1]));
 				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, methodInstanceVariable));
-				foreach (var popedArg in popedArgs.Take(popedArgs.Count - 1).Reverse())
-					il.InsertBefore(inst, il.Create(OpCodes.Ldloc, popedArg));
+				foreach (var poppedArg in poppedArgs.Take(poppedArgs.Count - 1).Reverse())
+					il.InsertBefore(inst, il.Create(OpCodes.Ldloc, poppedArg));
 
 				inst.Operand = updateContext.Assembly.MainModule.Import(replacement);
 			});
@@ -52,13 +52,13 @@ namespace AssemblyUpdater.Steps
 
 		private static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
 		{
-			var popedArgs = new List<VariableDefinition>();
+			var poppedArgs = new List<VariableDefinition>();
 			foreach (var parameter in methodReference.Parameters.Reverse())
 			{
-				var popedArg = PopFromStackStoringInLocalVar(parameter.ParameterType, inst, il);
-				popedArgs.Add(popedArg);
+				var poppedArg = PopFromStackStoringInLocalVar(parameter.ParameterType, inst, il);
+				poppedArgs.Add(poppedArg);
 			}
-			return popedArgs;
+			return poppedArgs;
 		}
 
 		private static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)

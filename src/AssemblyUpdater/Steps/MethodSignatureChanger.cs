@@ -53,8 +53,7 @@ namespace AssemblyUpdater.Steps
 					il.InsertBefore(ilCall, il.Create(OpCodes.Ldloc, par));
 				}
 
-				var check = updated.Resolve();
-				if (check == null)
+				if (updated.Resolve() == null)
 				{
 					throw new Exception($"Failed to resolve method after removing arguments. Original: {methodReference}, Updated: {updated}");
 				}

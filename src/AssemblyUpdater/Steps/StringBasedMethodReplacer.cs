@@ -45,9 +45,9 @@ namespace AssemblyUpdater.Steps
         {
             PostProcessors.Add(() =>
             {
-                var systemModule = updateContext.Assembly.MainModule.AssemblyReferences.Single(ar => ar.Name == "UnityEngine");
-                var run = ScriptUpdatingConstants.RuntimeHelperClass;
-                var typeReference = new TypeReference(run.Namespace, run.Name, updateContext.Assembly.MainModule, systemModule);
+                var unityEngine = updateContext.Assembly.MainModule.AssemblyReferences.Single(ar => ar.Name == "UnityEngine");
+                var helperClass = ScriptUpdatingConstants.RuntimeHelperClass;
+                var typeReference = new TypeReference(helperClass.Namespace, helperClass.Name, updateContext.Assembly.MainModule, unityEngine);
                 var type = updateContext.Assembly.MainModule.Import(typeReference).Resolve();
                 var helperMethodReference = updateContext.Assembly.MainModule.Import(type.Methods.Single(m => m.Name == methodReference.Name && m.Parameters[0].ParameterType.FullName == methodReference.DeclaringType.FullName));
 
@@ -87,10 +87,10 @@ namespace AssemblyUpdater.Steps
                 ResolveTypeFromStringInternal(configuredNamespace, "UnityEngine." + typeName, resolutionScopes);
         }
 
-        private TypeReference ResolveTypeFromStringInternal(string config, string typeName, IEnumerable<IMetadataScope> resolutionScopes)
+        private TypeReference ResolveTypeFromStringInternal(string configuredNamespace, string typeName, IEnumerable<IMetadataScope> resolutionScopes)
         {
             var typeSpec = typeName.ParseType();
-            return resolutionScopes.Select(scope => ResolveTypeReferenceIn(config, typeSpec, scope))
+            return resolutionScopes.Select(scope => ResolveTypeReferenceIn(configuredNamespace, typeSpec, scope))
                 .FirstOrDefault(resolved => resolved != null);
         }
 

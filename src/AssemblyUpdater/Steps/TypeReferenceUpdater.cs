@@ -144,9 +144,8 @@ namespace AssemblyUpdater.Steps
                 if (config == null)
                     continue;
                 var currentIndex = i;
-                var localConfig = config;
                 ApplyUpdateIfNotInVerifyMode(
-                    () => genericParameter.Constraints[currentIndex] = ApplyTypeReferenceUpdating(localConfig, genericParameter.Constraints[currentIndex]));
+                    () => genericParameter.Constraints[currentIndex] = ApplyTypeReferenceUpdating(config, genericParameter.Constraints[currentIndex]));
             }
         }
 
@@ -168,8 +167,7 @@ namespace AssemblyUpdater.Steps
 
         private TypeReference ApplyTypeReferenceUpdating(TypeReferenceUpdateConfig config, TypeReference typeReference)
         {
-            var targetScope = config.Target;
-            var scope = ResolveResolvingScope(targetScope, typeReference.Scope);
+            var scope = ResolveResolvingScope(config.Target, typeReference.Scope);
             var tr = config.Target.AsTypeReference(typeReference.Module, scope);
             var resolved = tr.Resolve();
             if (resolved == null)
